@@ -129,4 +129,19 @@ public class ShopTests : IDisposable
 
         Assert.Equal(new[] { 7 }, errorCodes);
     }
+
+    [Fact]
+    public void AnUnreachableMarketIsAskedFourTimesThenReportedAndBillingIsReported()
+    {
+        Market.Unreachable = true;
+        int failures = 0;
+        StoreEvents.OnMarketItemsRefreshFailed += str => failures++;
+
+        MainController mainController = launch();
+
+        Assert.Equal(4, failures);
+        Assert.Single(log.ToString().Split('\n'), line => line.StartsWith("MainController : onInitError() : エラー箇所 : onMarketItemsRefreshFailed()"));
+        Assert.Contains("MainController : onInitError() : エラー箇所 : onBillingNotSupported()に到達", log.ToString());
+        Assert.False(mainController.myInAppPurchase.inited);
+    }
 }

@@ -139,7 +139,7 @@ public class MyInAppPurchase
         if (marketItemRetryCount > 0)
         {
             marketItemRetryCount--;
-            onSoomlaStoreInitialized();
+            SoomlaStore.RefreshMarketItemsDetails();
             return;
         }
 
